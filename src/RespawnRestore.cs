@@ -93,21 +93,22 @@ internal sealed class RespawnRestore
         out string categoryId, out string failureReason)
     {
         choice = null;
-        categoryId = LastSelected?.CategoryId;
+        var target = LastSelected?.CategoryId;
+        categoryId = target;
         failureReason = null;
         if (!PendingRestore || LastSelected == null || dead) return RestoreDecision.None;
         if (blocked) return RestoreDecision.Blocked;
         if (now < readyAt) return RestoreDecision.Settling;
-        if (categoryId != CharacterSelection.EmployeeId && !CharacterSelection.Registered.Any(provider => provider.Id == categoryId))
+        if (target != CharacterSelection.EmployeeId && !CharacterSelection.Registered.Any(provider => provider.Id == target))
         {
             if (now < readyAt + ProviderWait) return RestoreDecision.AwaitingProvider;
             PendingRestore = false;
-            failureReason = categoryId + " is not installed.";
+            failureReason = target + " is not installed.";
             return RestoreDecision.Failed;
         }
         PendingRestore = false;
         var key = LastSelected.PreferenceKey;
-        choice = CharacterRoster.Skins(categoryId).FirstOrDefault(skin => skin.PreferenceKey == key);
+        choice = CharacterRoster.Skins(target).FirstOrDefault(skin => skin.PreferenceKey == key);
         if (choice == null)
         {
             failureReason = key + " is no longer available.";
