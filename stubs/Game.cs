@@ -50,6 +50,15 @@ namespace GameNetcodeStuff
         /// <summary>The walking force from the last Update.</summary>
         public Vector3 WalkForce => walkForce;
 
+        /// <summary>The owner's keys: Escape opens or closes the pause menu (not at the terminal), Space jumps, C crouches, E interacts.</summary>
+        private void Awake()
+        {
+            Terminal.Bind("<Keyboard>/escape", context => { if (IsOwner && !inTerminalMenu) OpenMenu_performed(context); });
+            Terminal.Bind("<Keyboard>/space", context => { if (IsOwner) Jump_performed(context); });
+            Terminal.Bind("<Keyboard>/c", context => { if (IsOwner) Crouch_performed(context); });
+            Terminal.Bind("<Keyboard>/e", context => { if (IsOwner) Interact_performed(context); });
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
@@ -73,7 +82,7 @@ namespace GameNetcodeStuff
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OpenMenu_performed(InputAction.CallbackContext context) => quickMenuManager.isMenuOpen = true;
+        private void OpenMenu_performed(InputAction.CallbackContext context) => quickMenuManager.isMenuOpen = !quickMenuManager.isMenuOpen;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Jump_performed(InputAction.CallbackContext context) => isJumping = true;
@@ -192,6 +201,21 @@ public class Terminal : MonoBehaviour
     public int textAdded;
     public TerminalNode currentNode;
     private GameNetcodeStuff.PlayerControllerB user;
+
+    /// <summary>While in use, Enter submits the typed line and Escape leaves.</summary>
+    private void Awake()
+    {
+        Bind("<Keyboard>/enter", _ => { if (terminalInUse) OnSubmit(); });
+        Bind("<Keyboard>/escape", context => { if (terminalInUse) PressESC(context); });
+    }
+
+    internal static void Bind(string path, System.Action<InputAction.CallbackContext> handler)
+    {
+        var action = new InputAction(path, InputActionType.Button);
+        action.AddBinding(path);
+        action.performed += handler;
+        action.Enable();
+    }
 
     public void BeginUsingTerminal(GameNetcodeStuff.PlayerControllerB player)
     {
