@@ -122,4 +122,131 @@ public sealed class JobTests
         Assert.True(Play.Logged("Student active"));
         Assert.Equal(CharacterSelection.StudentId, ship.Skin("Baldi"));
     }
+
+    [Fact]
+    public void TheTerminalSelectsByNameOrOpensTheMenuOverItself()
+    {
+        var ship = Play.Fresh();
+        var terminal = ship.Terminal;
+        terminal.BeginUsingTerminal(ship.Local);
+        Assert.Equal("Selecting Jacket Leon...", ship.Submit("select  \"jacket LEON\""));
+        ship.Frames(3);
+        Assert.False(terminal.terminalInUse);
+        Assert.Equal(CharacterSelection.LeonId, CharacterSelection.CurrentCharacter(ship.Local));
+
+        terminal.BeginUsingTerminal(ship.Local);
+        Assert.Equal("Opening character select...", ship.Submit("select character"));
+        ship.Frames(2);
+        Assert.True(CharacterSelection.MenuOpen);
+        // Enter and Escape go to the menu, not to the terminal under it.
+        terminal.Type("x");
+        ship.Press(Key.Enter);
+        Assert.Equal(1, terminal.textAdded);
+        Assert.Equal("Jacket Leon", Title(ship));
+        ship.Press(Key.Escape);
+        ship.Press(Key.Escape);
+        Assert.False(CharacterSelection.MenuOpen);
+        Assert.True(terminal.terminalInUse);
+        terminal.QuitTerminal();
+        terminal.BeginUsingTerminal(ship.Local);
+
+        Assert.Equal("No available character or suit named 'nobody'. Type SELECT CHARACTER to browse.", ship.Submit("select nobody"));
+        Assert.StartsWith("Type SELECT CHARACTER to browse", ship.Submit("select"));
+        Assert.EndsWith("selection\n[There was no action supplied with the word.]", ship.Submit("selection"));
+    }
+
+    [Fact]
+    public void TheHostRelaysStatesAndGivesLateJoinersASnapshot()
+    {
+        var ship = Play.Fresh();
+        using var first = new Peer(ship);
+        Menu(ship, Key.DownArrow, Key.Enter, Key.Enter);
+        ship.Until(() => first.Received.Contains((0UL, CharacterSelection.StudentId, -1)));
+
+        first.Send(CharacterSelection.EmployeeId, 2, "Green suit");
+        ship.Until(() => ship.Peer.currentSuitID == 2);
+        Assert.Equal(CharacterSelection.EmployeeId, CharacterSelection.CurrentCharacter(ship.Peer));
+
+        using var late = new Peer(ship);
+        ship.Until(() => late.Received.Contains((first.Id, CharacterSelection.EmployeeId, 2)));
+        Assert.Contains((0UL, CharacterSelection.StudentId, -1), late.Received);
+        // The host forwards a client's update to the other clients.
+        first.Send(CharacterSelection.LeonId, -1);
+        ship.Until(() => late.Received.Contains((first.Id, CharacterSelection.LeonId, -1)));
+        first.Dispose();
+        ship.Until(() => !CharacterSync.TryGetState(first.Id, out _, out _));
+    }
+
+    private sealed class SuitBody : BodyReplacementBase { }
+
+    [Fact]
+    public void ACharacterHidesTheBodyExtrasAndReplacementUntilTheEmployeeIsBack()
+    {
+        var ship = Play.Fresh();
+        var local = ship.Local;
+        ModelReplacementAPI.SetPlayerModelReplacement(local, typeof(SuitBody));
+        var hat = ship.Cosmetic(local, "Top hat").GetComponent<Renderer>();
+        var badge = local.transform.Find("LevelSticker").GetComponent<Renderer>();
+        ship.Frames(2);
+        Menu(ship, Key.DownArrow, Key.Enter, Key.Enter);
+        ship.Seconds(0.5f);
+        Assert.Null(local.GetComponent<BodyReplacementBase>());
+        Assert.True(hat.forceRenderingOff);
+        Assert.True(local.thisPlayerModel.forceRenderingOff && local.thisPlayerModelArms.forceRenderingOff);
+        Assert.True(!badge.enabled || badge.forceRenderingOff);
+
+        Menu(ship, Key.UpArrow, Key.Enter, Key.Enter);
+        ship.Seconds(0.5f);
+        Assert.Equal(CharacterSelection.EmployeeId, CharacterSelection.CurrentCharacter(local));
+        Assert.False(hat.forceRenderingOff || local.thisPlayerModel.forceRenderingOff || badge.forceRenderingOff);
+        Assert.True(badge.enabled);
+
+        // A remote player showing the student is suppressed too.
+        ship.Peer.isPlayerControlled = true;
+        StudentMode.SetStudent(ship.Peer, true);
+        ship.Frames(2);
+        Assert.True(PlayerModelSync.ShouldSuppressEmployeeModel(ship.Peer));
+        Assert.True(ship.Peer.thisPlayerModel.forceRenderingOff);
+    }
+
+    [Fact]
+    public void TheLastCharacterComesBackAfterDeathUnlessAnotherIsChosen()
+    {
+        var ship = Play.Fresh();
+        var local = ship.Local;
+        Menu(ship, Key.DownArrow, Key.Enter, Key.Enter);
+        local.KillPlayer(Vector3.zero);
+        ship.Frames(2);
+        Assert.False(StudentMode.IsStudent(local));
+        Assert.True(PlayerModelSync.ShouldSuppressEmployeeModel(local));
+        ship.Round.ReviveDeadPlayers();
+        ship.Seconds(1.2f);
+        Assert.True(Play.Logged("Respawned as Student"));
+        Assert.True(StudentMode.IsStudent(local));
+
+        local.KillPlayer(Vector3.zero);
+        ship.Frames(2);
+        ship.Round.ReviveDeadPlayers();
+        ship.Frames();
+        Menu(ship, Key.DownArrow, Key.DownArrow, Key.Enter, Key.Enter);
+        ship.Seconds(1.5f);
+        Assert.StartsWith(CharacterSelection.LeonId, CharacterSelection.CurrentCharacter(local));
+        Assert.False(StudentMode.IsStudent(local));
+        Assert.Single(Play.Log, line => line.Contains("Respawned as"));
+    }
+
+    [Fact]
+    public void ARackSuitIsPublishedAndBroughtBackAfterAShipReset()
+    {
+        var ship = Play.Fresh();
+        ship.Rack[2].SwitchSuitToThis(ship.Local);
+        ship.Frames();
+        Assert.True(CharacterSync.TryGetState(0, out var state, out _));
+        Assert.Equal((2, "Green suit"), (state.SuitId, state.SuitName));
+        ship.Round.ResetShipFurniture();
+        Assert.Equal(0, ship.Local.currentSuitID);
+        ship.Seconds(1.2f);
+        Assert.Equal(2, ship.Local.currentSuitID);
+        Assert.True(Play.Logged("Respawned as Green suit"));
+    }
 }

@@ -4,12 +4,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using BBPlusStudent.LCIntegration;
 using BepInEx.Logging;
 using GameNetcodeStuff;
 using LethalCharacterSelect.Example;
 using RE4Leon;
 using Unity.Netcode;
+using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -43,7 +46,7 @@ internal static class Play
             foreach (var provider in CharacterSelection.Registered.Where(provider => provider.IsActive(player)))
                 provider.Request(player, false);
         StudentMode.SetStudent(ship.Peer, false);
-        UnityEngine.Object.Destroy(local.GetComponent<ModelReplacement.BodyReplacementBase>());
+        ModelReplacement.ModelReplacementAPI.RemovePlayerModelReplacement(local);
         UnlockableSuit.SwitchSuitForPlayer(local, 0);
         ship.Peer.isPlayerControlled = false;
         // A scene change while not listening drops the menu, the restore and the synced entries.
@@ -60,4 +63,67 @@ internal static class Play
     internal static void Seconds(this Ship ship, float seconds) => ship.Frames((int)(seconds * 60) + 1);
 
     internal static bool Logged(string text) => Log.Any(line => line.Contains(text));
+
+    /// <summary>Runs frames until the condition holds, for messages that cross a socket.</summary>
+    internal static void Until(this Ship ship, Func<bool> done)
+    {
+        for (var waited = 0; waited < 400 && !done(); waited++)
+        {
+            ship.Frames();
+            Thread.Sleep(5);
+        }
+        Assert.True(done());
+    }
+}
+
+/// <summary>A second copy of the game joined to the ship, speaking the sync channel's bytes by hand.</summary>
+internal sealed class Peer : IDisposable
+{
+    internal const string Channel = "LethalCharacterSelect/v1";
+    internal readonly NetworkManager Network = new GameObject("Peer network").AddComponent<NetworkManager>();
+    internal readonly List<(ulong Owner, string Character, int Suit)> Received = new();
+
+    internal Peer(Ship ship)
+    {
+        Network.StartClient("127.0.0.1", ship.Network.Port);
+        Network.CustomMessagingManager.RegisterNamedMessageHandler(Channel, (_, reader) =>
+        {
+            reader.ReadValueSafe(out byte kind);
+            if (kind != 1) return;
+            reader.ReadValueSafe(out ulong owner);
+            reader.ReadValueSafe(out bool _);
+            reader.ReadValueSafe(out int suit);
+            reader.ReadValueSafe(out ushort length);
+            var bytes = new byte[length];
+            reader.ReadBytes(ref bytes, length);
+            Received.Add((owner, Encoding.UTF8.GetString(bytes), suit));
+        });
+        ship.Until(() => Network.IsConnectedClient);
+    }
+
+    internal ulong Id => Network.LocalClientId;
+
+    /// <summary>Sends a state update to the host; length, when given, is written in place of the suit name's own.</summary>
+    internal void Send(string character, int suit, string suitName = "", int? length = null)
+    {
+        using var writer = new FastBufferWriter(256, Unity.Collections.Allocator.Temp, 2048);
+        writer.WriteValueSafe((byte)1);
+        writer.WriteValueSafe(Id);
+        writer.WriteValueSafe(character != CharacterSelection.EmployeeId);
+        writer.WriteValueSafe(suit);
+        var texts = new[] { character, character, suitName };
+        for (var i = 0; i < texts.Length; i++)
+        {
+            var bytes = Encoding.UTF8.GetBytes(texts[i]);
+            writer.WriteValueSafe((ushort)(i == 2 ? length ?? bytes.Length : bytes.Length));
+            writer.WriteBytesSafe(bytes);
+        }
+        Network.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
+    }
+
+    public void Dispose()
+    {
+        Network.Shutdown();
+        UnityEngine.Object.Destroy(Network.gameObject);
+    }
 }
