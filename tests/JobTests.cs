@@ -249,4 +249,48 @@ public sealed class JobTests
         Assert.Equal(2, ship.Local.currentSuitID);
         Assert.True(Play.Logged("Respawned as Green suit"));
     }
+
+    private static bool ghostShown, greenClaimed;
+
+    [Fact]
+    public void AnAddOnOffersItsCharacterThroughThePublicApi()
+    {
+        var ship = Play.Fresh();
+        CharacterSelection.Register(new CharacterProvider("test.ghost", "Ghost", 30, _ => ghostShown, (_, _) => null, (_, entering) => ghostShown = entering));
+        CharacterSelection.RegisterEmployeeSuitExclusion(id => greenClaimed && id == 2);
+        Assert.Throws<System.ArgumentException>(() => CharacterSelection.Register(
+            new CharacterProvider(CharacterSelection.EmployeeId, "Employee", 0, _ => false, (_, _) => null, (_, _) => { })));
+        Assert.Throws<System.ArgumentException>(() => CharacterSelection.Register(
+            new CharacterProvider(CharacterSelection.StudentId, "Student", 0, _ => false, (_, _) => null, (_, _) => { })));
+
+        Menu(ship, Key.DownArrow, Key.DownArrow, Key.Enter, Key.Enter);
+        ghostShown = true;
+        // The provider with the highest order wins while several are active.
+        Assert.Equal("test.ghost", CharacterSelection.CurrentCharacter(ship.Local));
+        ghostShown = false;
+        Assert.StartsWith(CharacterSelection.LeonId, CharacterSelection.CurrentCharacter(ship.Local));
+
+        greenClaimed = true;
+        Assert.DoesNotContain("Green suit", CharacterRoster.Skins(CharacterSelection.EmployeeId).Select(skin => skin.Name));
+        greenClaimed = false;
+        Assert.Contains("Green suit", CharacterRoster.Skins(CharacterSelection.EmployeeId).Select(skin => skin.Name));
+    }
+
+    [Fact]
+    public void TheMenuShowsAPreviewStageOfTheChoicesUntilItCloses()
+    {
+        var ship = Play.Fresh();
+        Menu(ship);
+        ship.Frames(5);
+        var stage = Object.FindObjectsOfType<Transform>().Single(part => part.name == "Character Select Preview Stage");
+        var slots = stage.GetComponentsInChildren<Transform>().Select(part => part.name).ToArray();
+        Assert.Subset(slots.ToHashSet(), new[] { "Carousel Camera", "lc.employee", "bbplus.student", "re4.leon" }.ToHashSet());
+        var image = Object.FindObjectsOfType<UnityEngine.UI.RawImage>().Single();
+        Assert.NotNull(image.texture);
+        Assert.Single(Object.FindObjectsOfType<CharacterSelectorFade>());
+        ship.Press(Key.Escape);
+        ship.Frames();
+        Assert.DoesNotContain(Object.FindObjectsOfType<Transform>(), part => part.name == "Character Select Preview Stage");
+        Assert.Empty(Object.FindObjectsOfType<UnityEngine.UI.RawImage>());
+    }
 }
