@@ -121,6 +121,13 @@ internal sealed class Peer : IDisposable
         Network.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
     }
 
+    internal void RequestSnapshot()
+    {
+        using var writer = new FastBufferWriter(1, Unity.Collections.Allocator.Temp);
+        writer.WriteValueSafe((byte)2);
+        Network.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
+    }
+
     public void Dispose()
     {
         Network.Shutdown();

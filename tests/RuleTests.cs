@@ -150,6 +150,11 @@ public sealed class RuleTests
         ship.Until(() => CharacterSync.TryGetState(peer.Id, out _, out _));
         CharacterSync.TryGetState(peer.Id, out var state, out _);
         Assert.Equal((CharacterSelection.EmployeeId, 2), (state.CharacterId, state.SuitId));
+        // Asked for a snapshot, the host sends the entries of the others.
+        peer.Received.Clear();
+        peer.RequestSnapshot();
+        ship.Until(() => peer.Received.Count > 0);
+        Assert.Equal(new[] { (0UL, CharacterSelection.EmployeeId, 0) }, peer.Received);
     }
 
     [Fact]
