@@ -29,7 +29,8 @@ var ship = join != null
 Console.WriteLine(join != null ? $"Joined {join} as a client." : host != null ? $"Hosting on 127.0.0.1:{ship.Network.Port}." : "Hosting.");
 Console.WriteLine("Commands: key NAME, frames N, terminal, quit, leave, enter, kill, revive, reset, suit N, block, unblock, chat, body, cosmetic NAME, status, exit.");
 ship.Frames();
-var overlay = "";
+var overlay = string.Join(" | ", ship.Overlay());
+if (overlay.Length > 0) Console.WriteLine("overlay: " + overlay);
 string line;
 while ((line = Console.ReadLine()?.Trim()) != null && line != "exit")
 {
