@@ -29,8 +29,8 @@ var ship = join != null
 Console.WriteLine(join != null ? $"Joined {join} as a client." : host != null ? $"Hosting on 127.0.0.1:{ship.Network.Port}." : "Hosting.");
 Console.WriteLine("Commands: key NAME, frames N, terminal, quit, leave, enter, kill, revive, reset, suit N, block, unblock, chat, body, cosmetic NAME, status, exit.");
 ship.Frames();
-var overlay = string.Join(" | ", ship.Overlay());
-if (overlay.Length > 0) Console.WriteLine("overlay: " + overlay);
+var overlay = "";
+ShowOverlay();
 string line;
 while ((line = Console.ReadLine()?.Trim()) != null && line != "exit")
 {
@@ -63,11 +63,17 @@ while ((line = Console.ReadLine()?.Trim()) != null && line != "exit")
         case "": ship.Frames(); break;
         default: Console.WriteLine("Unknown command: " + word); break;
     }
+    ShowOverlay();
+}
+ship.Network.Shutdown();
+
+/// <summary>Prints the overlay's texts when they changed since last shown.</summary>
+void ShowOverlay()
+{
     var now = string.Join(" | ", ship.Overlay());
     if (now != overlay) Console.WriteLine(now.Length > 0 ? "overlay: " + now : "overlay: (hidden)");
     overlay = now;
 }
-ship.Network.Shutdown();
 
 void Status()
 {
