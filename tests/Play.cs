@@ -104,10 +104,8 @@ internal sealed class Peer : IDisposable
     internal ulong Id => Network.LocalClientId;
 
     /// <summary>Sends a state update to the host; length, when given, is written in place of the suit name's own.</summary>
-    internal void Send(string character, int suit, string suitName = "", int? length = null)
+    internal void Send(string character, int suit, string suitName = "", int? length = null) => Post(1, writer =>
     {
-        using var writer = new FastBufferWriter(256, Unity.Collections.Allocator.Temp, 2048);
-        writer.WriteValueSafe((byte)1);
         writer.WriteValueSafe(Id);
         writer.WriteValueSafe(character != CharacterSelection.EmployeeId);
         writer.WriteValueSafe(suit);
@@ -118,13 +116,16 @@ internal sealed class Peer : IDisposable
             writer.WriteValueSafe((ushort)(i == 2 ? length ?? bytes.Length : bytes.Length));
             writer.WriteBytesSafe(bytes);
         }
-        Network.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
-    }
+    });
 
-    internal void RequestSnapshot()
+    internal void RequestSnapshot() => Post(2);
+
+    /// <summary>A message of the given kind to the host, as CharacterSync frames it.</summary>
+    private void Post(byte kind, Action<FastBufferWriter> payload = null)
     {
-        using var writer = new FastBufferWriter(1, Unity.Collections.Allocator.Temp);
-        writer.WriteValueSafe((byte)2);
+        using var writer = new FastBufferWriter(256, Unity.Collections.Allocator.Temp, 2048);
+        writer.WriteValueSafe(kind);
+        payload?.Invoke(writer);
         Network.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
     }
 
