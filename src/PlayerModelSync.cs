@@ -497,7 +497,8 @@ namespace LethalCharacterSelect
 
         /// <summary>
         /// Drops state for every player script with this client id, restoring its hidden extras and
-        /// badges first. Body renderers are not touched here.
+        /// badges first and clearing forceRenderingOff on its body, since the next player in that
+        /// slot starts untracked and would never be healed.
         /// </summary>
         internal static void ForgetClient(ulong clientId)
         {
@@ -512,6 +513,7 @@ namespace LethalCharacterSelect
                 if (player != null && player.actualClientId == clientId && Tracked.TryGetValue(player, out var entry))
                 {
                     RestoreExtras(player, entry);
+                    EnsureVanillaBodyBaseline(player);
                     Tracked.Remove(player);
                 }
             }

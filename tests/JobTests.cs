@@ -173,8 +173,14 @@ public sealed class JobTests
         // The host forwards a client's update to the other clients.
         first.Send(CharacterSelection.LeonId, -1);
         ship.Until(() => late.Received.Contains((first.Id, CharacterSelection.LeonId, -1)));
+        // A student who leaves does not leave the next player in that slot without a body.
+        late.Send(CharacterSelection.StudentId, -1);
+        ship.Until(() => ship.Peer.thisPlayerModel.forceRenderingOff);
+        late.Dispose();
         first.Dispose();
-        ship.Until(() => !CharacterSync.TryGetState(first.Id, out _, out _));
+        ship.Until(() => !CharacterSync.TryGetState(first.Id, out _, out _) && !CharacterSync.TryGetState(late.Id, out _, out _));
+        using var next = new Peer(ship);
+        ship.Until(() => !ship.Peer.thisPlayerModel.forceRenderingOff);
     }
 
     private sealed class SuitBody : BodyReplacementBase { }
