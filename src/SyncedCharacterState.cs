@@ -44,8 +44,8 @@ internal readonly struct SyncedCharacterState : IEquatable<SyncedCharacterState>
         // in this branch; the employee branch below always reports lc.employee.
         if (suppress) return new SyncedCharacterState(characterId, categoryId, true, -1, "");
 
-        // A suit that is not an employee suit is sent as -1, but its name is still captured so the
-        // receiver can try to match it by name.
+        // A suit that is not an employee suit is sent as -1 with an empty name, since
+        // EmployeeSuitName names employee suits only; the receiver then keeps the suit it has.
         var suitId = CharacterSelection.IsEmployeeSuit(player.currentSuitID) ? player.currentSuitID : -1;
         var suitName = CharacterRoster.EmployeeSuitName(player);
         return new SyncedCharacterState("lc.employee", "lc.employee", false, suitId, suitName);
