@@ -80,7 +80,7 @@ namespace LethalCharacterSelect
         {
             if (CharacterRoster.SuppressesEmployeeModel(player, CharacterSelection.Active(player))) return true;
             if (instance == null) return false;
-            if (instance.pending.HasValue && instance.pending.Value.Item4 != "lc.employee") return true;
+            if (instance.pending.HasValue && instance.pending.Value.CategoryId != "lc.employee") return true;
             return instance.respawnRestore.SuppressesEmployeeWhileDeadOrRestoring;
         }
 
@@ -261,7 +261,7 @@ namespace LethalCharacterSelect
         /// CharacterChange is running. It is cleared by Complete, death, an error, a scene change,
         /// leaving player control, or a Targets mismatch.
         /// </summary>
-        private (CharacterChange, ConfigEntry<string>, string, string, bool)? pending;
+        private (CharacterChange Change, ConfigEntry<string> Entry, string PreferenceKey, string CategoryId, bool IsRespawn)? pending;
         private string notice = "";
         private PlayerControllerB menuPlayer;
         private Terminal menuTerminal;
@@ -394,7 +394,7 @@ namespace LethalCharacterSelect
 
             // A pending change whose Targets check fails for the current player is discarded
             // before anything advances it.
-            if (pending.HasValue && !pending.Value.Item1.Targets(player))
+            if (pending.HasValue && !pending.Value.Change.Targets(player))
                 pending = null;
 
             // A long respawn/task/turret sequence must not wait for the local
@@ -421,10 +421,10 @@ namespace LethalCharacterSelect
                 Close();
                 if (pending is { } restoringInShip)
                 {
-                    bool respawnRestore = restoringInShip.Item5
-                        && restoringInShip.Item4 != "lc.employee"
-                        && restoringInShip.Item4 != "re4.leon";
-                    Complete(restoringInShip.Item1.Advance(Time.unscaledTime, respawnRestore));
+                    bool canEnter = restoringInShip.IsRespawn
+                        && restoringInShip.CategoryId != "lc.employee"
+                        && restoringInShip.CategoryId != "re4.leon";
+                    Complete(restoringInShip.Change.Advance(Time.unscaledTime, canEnter));
                 }
                 if (requested) Notify("Return to the ship to open character select.");
                 PublishLocalState(player);
@@ -459,7 +459,7 @@ namespace LethalCharacterSelect
                 if (requested) Notify(blocked);
             }
             else if (pending is { } finishing)
-                Complete(finishing.Item1.Advance(Time.unscaledTime, true));
+                Complete(finishing.Change.Advance(Time.unscaledTime, true));
             else if (requested && !terminalRequestPending)
             {
                 // When opened by key while at a terminal, the in-use terminal is found so Open can
@@ -517,13 +517,13 @@ namespace LethalCharacterSelect
         {
             var active = CharacterSelection.Active(player);
             SyncedCharacterState state;
-            if (pending is { Item4: not "lc.employee" } pendingChoice)
+            if (pending is { CategoryId: not "lc.employee" } pendingChoice)
                 state = SyncedCharacterState.Capture(
                     player,
                     active,
                     true,
-                    pendingChoice.Item3,
-                    pendingChoice.Item4);
+                    pendingChoice.PreferenceKey,
+                    pendingChoice.CategoryId);
             else if (respawnRestore.SuppressesEmployeeWhileDeadOrRestoring
                 && respawnRestore.LastSelected is { } restoreTarget)
                 state = SyncedCharacterState.Capture(
@@ -892,12 +892,12 @@ namespace LethalCharacterSelect
             {
                 view.ShowMenu(menuPlayer, choices, selected, category, menuTerminal == null);
             }
-            else if (pending is { } change && LocalPlayer is { } localPlayer
-                && (change.Item5 || CharacterRoster.InShip(localPlayer)))
+            else if (pending is { } running && LocalPlayer is { } localPlayer
+                && (running.IsRespawn || CharacterRoster.InShip(localPlayer)))
             {
-                view.ShowNotice(change.Item5
-                    ? "Restoring " + change.Item1.TargetName + "…"
-                    : "Switching to " + change.Item1.TargetName + "…");
+                view.ShowNotice(running.IsRespawn
+                    ? "Restoring " + running.Change.TargetName + "…"
+                    : "Switching to " + running.Change.TargetName + "…");
             }
             else if (Time.unscaledTime < noticeUntil) view.ShowNotice(notice);
             else if (Time.unscaledTime < hintUntil && LocalPlayer is { } hintPlayer
