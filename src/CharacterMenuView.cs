@@ -94,15 +94,15 @@ internal sealed class CharacterMenuView
         // Builds the whole hierarchy once: the full-screen menu with its preview frame, fade and
         // chrome, and the notice bar at the top.
         canvas = new GameObject("Lethal Character Select UI", typeof(RectTransform),typeof(Canvas),typeof(CanvasScaler));
-        var vanillaCanvas = canvas.GetComponent<Canvas>();
-        vanillaCanvas.renderMode = RenderMode.ScreenSpaceOverlay;
-        vanillaCanvas.sortingOrder = 500;
-        var vanillaScaler = canvas.GetComponent<CanvasScaler>();
-        vanillaScaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-        vanillaScaler.referenceResolution = new Vector2(1920f,1080f);
+        var overlay = canvas.GetComponent<Canvas>();
+        overlay.renderMode = RenderMode.ScreenSpaceOverlay;
+        overlay.sortingOrder = 500;
+        var scaler = canvas.GetComponent<CanvasScaler>();
+        scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+        scaler.referenceResolution = new Vector2(1920f,1080f);
         // Authored at 1920x1080; Expand keeps the whole reference area on screen at other aspect
         // ratios.
-        vanillaScaler.screenMatchMode = CanvasScaler.ScreenMatchMode.Expand;
+        scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.Expand;
         RectTransform root = (RectTransform)canvas.transform;
 
         menu = CreateRect(root,"Character carousel",Center,Vector2.zero,Vector2.zero);
@@ -195,7 +195,7 @@ internal sealed class CharacterMenuView
         text.fontSize = fontSize;
         text.alignment = TextAlignmentOptions.Midline;
         text.raycastTarget = false;
-        (text as TMP_Text).richText = false;
+        text.richText = false;
         return text;
     }
 
@@ -258,7 +258,7 @@ internal sealed class CharacterPreviewStage
     /// Per choice id: the built figure, or null with the unscaled time after which a rebuild may be
     /// tried; a build that threw stores infinity and is never retried.
     /// </summary>
-    private readonly Dictionary<string, (Figure, float)> figures = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (Figure Figure, float RetryAt)> figures = new(StringComparer.Ordinal);
     private sealed class Figure(GameObject slot, Mesh bakedMesh)
     {
         internal GameObject Slot { get; } = slot;
@@ -280,7 +280,7 @@ internal sealed class CharacterPreviewStage
         if(rebuild)
         {
             foreach (var entry in figures.Values)
-                entry.Item1?.Slot.SetActive(false);
+                entry.Figure?.Slot.SetActive(false);
             lastChoices = choices;
         }
         center = selected;
@@ -311,7 +311,7 @@ internal sealed class CharacterPreviewStage
             float distance = CarouselIndex.Distance(i,center,count);
             // Choices with a missing or failed figure take no slot, and the rest are shown only
             // within the visible radius.
-            if (!figures.TryGetValue(choices[i].Id,out var entry) || entry.Item1 is not Figure figure)
+            if (!figures.TryGetValue(choices[i].Id,out var entry) || entry.Figure is not Figure figure)
                 continue;
             bool shown = Mathf.Abs(distance) <= visibleRadius;
             figure.Slot.SetActive(shown);
@@ -385,7 +385,7 @@ internal sealed class CharacterPreviewStage
     /// has passed.
     /// </summary>
     private bool NeedsFigure(string id) => !figures.TryGetValue(id,out var entry) ||
-        (entry.Item1 == null && Time.unscaledTime >= entry.Item2);
+        (entry.Figure == null && Time.unscaledTime >= entry.RetryAt);
 
     private void BuildFigure(PlayerControllerB player,CharacterChoice choice)
     {
@@ -511,7 +511,7 @@ internal sealed class CharacterPreviewStage
     {
         // Baked meshes are assets outside root, so they are destroyed one by one before the cache
         // is cleared.
-        foreach(var entry in figures.Values) if(entry.Item1?.BakedMesh != null) UnityEngine.Object.Destroy(entry.Item1.BakedMesh);
+        foreach(var entry in figures.Values) if(entry.Figure?.BakedMesh != null) UnityEngine.Object.Destroy(entry.Figure.BakedMesh);
         figures.Clear();
         // With lastChoices and root cleared, the next Draw recreates the stage and rebuilds
         // figures from scratch.
