@@ -29,7 +29,7 @@ internal sealed class CharacterChange(PlayerControllerB player, CharacterProvide
     /// there is no destination.
     /// </summary>
     internal string TargetName => displayName ?? (destination != null ? (destination.IsActive(player) ?
-        destination.ActiveDisplayName(player) : destination.DisplayName) : "Employee");
+        destination.ActiveDisplayName(player) : destination.DisplayName) : CharacterSelection.EmployeeName);
 
     internal static string Unavailable(PlayerControllerB player, CharacterProvider previous, CharacterProvider destination) =>
         IsAlreadySelected(player, previous, destination) ? null : previous?.Unavailable(player, false) ?? destination?.Unavailable(player, true);

@@ -80,7 +80,7 @@ namespace LethalCharacterSelect
         {
             if (CharacterRoster.SuppressesEmployeeModel(player, CharacterSelection.Active(player))) return true;
             if (instance == null) return false;
-            if (instance.pending.HasValue && instance.pending.Value.CategoryId != "lc.employee") return true;
+            if (instance.pending.HasValue && instance.pending.Value.CategoryId != CharacterSelection.EmployeeId) return true;
             return instance.respawnRestore.SuppressesEmployeeWhileDeadOrRestoring;
         }
 
@@ -298,9 +298,9 @@ namespace LethalCharacterSelect
             // remembered skin.
             remembered = new Dictionary<string, ConfigEntry<string>>
             {
-                ["lc.employee"] = config.Bind("Skins", "Employee", "", "Last employee suit equipped through the selector."),
-                ["bbplus.student"] = config.Bind("Skins", "Baldi", "", "Last student skin equipped through the selector."),
-                ["re4.leon"] = config.Bind("Skins", "Leon", "", "Last RE4 skin equipped through the selector.")
+                [CharacterSelection.EmployeeId] = config.Bind("Skins", "Employee", "", "Last employee suit equipped through the selector."),
+                [CharacterSelection.StudentId] = config.Bind("Skins", "Baldi", "", "Last student skin equipped through the selector."),
+                [CharacterSelection.LeonId] = config.Bind("Skins", "Leon", "", "Last RE4 skin equipped through the selector.")
             };
             toggle = new InputAction("Open character select", InputActionType.Button);
             ConfigureToggle();
@@ -422,8 +422,8 @@ namespace LethalCharacterSelect
                 if (pending is { } restoringInShip)
                 {
                     bool canEnter = restoringInShip.IsRespawn
-                        && restoringInShip.CategoryId != "lc.employee"
-                        && restoringInShip.CategoryId != "re4.leon";
+                        && restoringInShip.CategoryId != CharacterSelection.EmployeeId
+                        && restoringInShip.CategoryId != CharacterSelection.LeonId;
                     Complete(restoringInShip.Change.Advance(Time.unscaledTime, canEnter));
                 }
                 if (requested) Notify("Return to the ship to open character select.");
@@ -517,7 +517,7 @@ namespace LethalCharacterSelect
         {
             var active = CharacterSelection.Active(player);
             SyncedCharacterState state;
-            if (pending is { CategoryId: not "lc.employee" } pendingChoice)
+            if (pending is { CategoryId: not CharacterSelection.EmployeeId } pendingChoice)
                 state = SyncedCharacterState.Capture(
                     player,
                     active,
@@ -648,7 +648,7 @@ namespace LethalCharacterSelect
             Close();
 
             // EnforceLate is skipped only for the employee category.
-            if (categoryId != "lc.employee")
+            if (categoryId != CharacterSelection.EmployeeId)
                 PlayerModelSync.EnforceLate(player);
             // Published after pending is set, so other clients receive the target rather than the
             // old character.

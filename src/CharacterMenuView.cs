@@ -404,7 +404,7 @@ internal sealed class CharacterPreviewStage
         Mesh employeeMesh = null;
         // The employee id or a suit choice is baked from the player's own model; other ids come
         // from CharacterSelection.Preview.
-        var preview = choice.Id == "lc.employee" || choice.Suit != null ?
+        var preview = choice.Id == CharacterSelection.EmployeeId || choice.Suit != null ?
             Employee(player,choice.Suit,out employeeMesh) : CharacterSelection.Preview(choice.Id,player);
         if(preview == null) return null;
         var source = preview.Model;

@@ -218,8 +218,8 @@ internal static class CharacterSync
             // update.
             if (suitId < -1 || suitId > MaxSuitId) return;
             // Blank ids become lc.employee, the id used for the default employee model throughout.
-            if (string.IsNullOrWhiteSpace(characterId)) characterId = "lc.employee";
-            if (string.IsNullOrWhiteSpace(categoryId)) categoryId = "lc.employee";
+            if (string.IsNullOrWhiteSpace(characterId)) characterId = CharacterSelection.EmployeeId;
+            if (string.IsNullOrWhiteSpace(categoryId)) categoryId = CharacterSelection.EmployeeId;
             var state = new SyncedCharacterState(characterId, categoryId, suppress, suitId, suitName);
             if (network.IsServer) RelayState(sender, state);
             else if (owner != network.LocalClientId) Store(owner, state);

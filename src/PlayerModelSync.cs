@@ -368,7 +368,7 @@ namespace LethalCharacterSelect
 
             if (CharacterSync.TryGetState(player.actualClientId, out var syncState, out _) && syncState.SuppressEmployeeModel)
             {
-                return syncState.CategoryId != "re4.leon";
+                return syncState.CategoryId != CharacterSelection.LeonId;
             }
 
             return IsRemoteStudentActive(player);
@@ -427,7 +427,7 @@ namespace LethalCharacterSelect
                     // The suit is reapplied when the revision moved or the player just came back.
                     // For example, with 3 last applied and 4 reported, the suit is resolved and
                     // switched, then 4 is stored.
-                    if (!syncState.SuppressEmployeeModel && syncState.CategoryId == "lc.employee" &&
+                    if (!syncState.SuppressEmployeeModel && syncState.CategoryId == CharacterSelection.EmployeeId &&
                         (revision != entry.LastAppliedSyncRevision || justDescended))
                     {
                         var resolved = SuitResolver.ResolveEmployeeSuitId(syncState.SuitId, syncState.SuitName);

@@ -14,7 +14,7 @@ using UnityEngine.InputSystem;
 
 namespace LethalCharacterSelect
 {
-    [BepInPlugin("lethal.characterselect", "Lethal Character Select", "0.3.4")]
+    [BepInPlugin(CharacterSelection.PluginId, "Lethal Character Select", "0.3.4")]
     public sealed class Plugin : BaseUnityPlugin
     {
         internal static ManualLogSource Log { get; private set; }
@@ -34,7 +34,7 @@ namespace LethalCharacterSelect
                 return player == CharacterMenu.LocalPlayer ? null : CharacterSync.SyncedCharacterId(player);
             };
             Application.quitting += CharacterSync.Detach;
-            var harmony = new Harmony("lethal.characterselect");
+            var harmony = new Harmony(CharacterSelection.PluginId);
             PlayerModelSync.Install(harmony);
             harmony.CreateClassProcessor(typeof(PlayerMenuInputPatch)).Patch();
             harmony.CreateClassProcessor(typeof(PlayerMenuUpdatePatch)).Patch();

@@ -20,8 +20,8 @@ internal readonly struct SyncedCharacterState : IEquatable<SyncedCharacterState>
     /// </summary>
     internal SyncedCharacterState(string characterId, string categoryId, bool suppressEmployeeModel, int suitId, string suitName)
     {
-        CharacterId = characterId ?? "lc.employee";
-        CategoryId = categoryId ?? "lc.employee";
+        CharacterId = characterId ?? CharacterSelection.EmployeeId;
+        CategoryId = categoryId ?? CharacterSelection.EmployeeId;
         SuppressEmployeeModel = suppressEmployeeModel;
         SuitId = suitId; SuitName = suitName ?? "";
     }
@@ -36,10 +36,10 @@ internal readonly struct SyncedCharacterState : IEquatable<SyncedCharacterState>
         string? overrideCharacterId = null, string? overrideCategoryId = null)
     {
         var suppress = forceSuppress || CharacterRoster.SuppressesEmployeeModel(player, active);
-        var categoryId = overrideCategoryId ?? (suppress ? CharacterRoster.CategoryId(active) : "lc.employee");
+        var categoryId = overrideCategoryId ?? (suppress ? CharacterRoster.CategoryId(active) : CharacterSelection.EmployeeId);
         // Without an override, a suppressed state takes the active provider's Id, or falls back to
         // the category id when no provider is active.
-        var characterId = overrideCharacterId ?? (suppress ? active?.Id ?? categoryId : "lc.employee");
+        var characterId = overrideCharacterId ?? (suppress ? active?.Id ?? categoryId : CharacterSelection.EmployeeId);
         // A suppressed state carries no suit (id -1, empty name). The overrides only take effect
         // in this branch; the employee branch below always reports lc.employee.
         if (suppress) return new SyncedCharacterState(characterId, categoryId, true, -1, "");
@@ -48,7 +48,7 @@ internal readonly struct SyncedCharacterState : IEquatable<SyncedCharacterState>
         // EmployeeSuitName names employee suits only; the receiver then keeps the suit it has.
         var suitId = CharacterSelection.IsEmployeeSuit(player.currentSuitID) ? player.currentSuitID : -1;
         var suitName = CharacterRoster.EmployeeSuitName(player);
-        return new SyncedCharacterState("lc.employee", "lc.employee", false, suitId, suitName);
+        return new SyncedCharacterState(CharacterSelection.EmployeeId, CharacterSelection.EmployeeId, false, suitId, suitName);
     }
 
     public bool Equals(SyncedCharacterState other) => SuppressEmployeeModel == other.SuppressEmployeeModel && SuitId == other.SuitId &&
