@@ -34,7 +34,7 @@ internal sealed class CharacterChange(PlayerControllerB player, CharacterProvide
     internal static string Unavailable(PlayerControllerB player, CharacterProvider previous, CharacterProvider destination) =>
         IsAlreadySelected(player, previous, destination) ? null : previous?.Unavailable(player, false) ?? destination?.Unavailable(player, true);
     internal static bool IsAlreadySelected(PlayerControllerB player, CharacterProvider previous,
-        CharacterProvider destination) => previous == destination ? true : previous == null && destination?.IsActive(player) == true;
+        CharacterProvider destination) => previous == destination || (previous == null && destination?.IsActive(player) == true);
     internal string Start(float now)
     {
         if(IsAlreadySelected(player, previous, destination))

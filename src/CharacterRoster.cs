@@ -165,12 +165,12 @@ internal static class CharacterRoster
 
         var entries = Characters();
         // A category name takes precedence over any skin with the same name.
-        var category_match = entries.FirstOrDefault(entry => Matches(entry.Name, name));
-        if (category_match != null)
+        var categoryMatch = entries.FirstOrDefault(entry => Matches(entry.Name, name));
+        if (categoryMatch != null)
         {
-            var skins = Skins(category_match.Id);
+            var skins = Skins(categoryMatch.Id);
             if (skins.Length == 0) return false;
-            category = category_match.Id;
+            category = categoryMatch.Id;
             choice = skins[PreferredSkin(skins, player, remembered(category))];
             return true;
         }

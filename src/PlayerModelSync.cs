@@ -402,7 +402,7 @@ namespace LethalCharacterSelect
                 // True on the pass where a player becomes controlled, or is alive and controlled
                 // again after being dead. For example, WasControlled false and now controlled
                 // gives true even when the sync revision is unchanged.
-                var justDescended = (controlled && !entry.WasControlled) || (entry.WasDead && !dead && controlled);
+                var justSpawned = (controlled && !entry.WasControlled) || (entry.WasDead && !dead && controlled);
                 entry.WasControlled = controlled;
                 entry.WasDead = dead;
 
@@ -428,7 +428,7 @@ namespace LethalCharacterSelect
                     // For example, with 3 last applied and 4 reported, the suit is resolved and
                     // switched, then 4 is stored.
                     if (!syncState.SuppressEmployeeModel && syncState.CategoryId == CharacterSelection.EmployeeId &&
-                        (revision != entry.LastAppliedSyncRevision || justDescended))
+                        (revision != entry.LastAppliedSyncRevision || justSpawned))
                     {
                         var resolved = SuitResolver.ResolveEmployeeSuitId(syncState.SuitId, syncState.SuitName);
                         // A negative result leaves the current suit; an equal id skips a redundant
