@@ -40,8 +40,7 @@ internal sealed class CharacterPreviewSurface
         composite.GetRawTextureData<Color32>().CopyFrom(new Color32[Width * Height]);
         composite.Apply(false);
         camera.targetTexture = target;
-        // Matches the target's 1090 by 400 shape.
-        camera.aspect = 2.725f;
+        camera.aspect = (float)Width / Height;
         RenderPipelineManager.endCameraRendering += OnCameraRendered;
     }
 
